@@ -17,9 +17,9 @@ namespace IcedTasks
         where Awaiter2 : ICriticalNotifyCompletion
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public CancellableValueTasks.ir<Awaiter1, TLeft, Awaiter2, TRight> sm;
+            public CancellableValueTasks.MergeFuncWithAwaiterCallbackMachine<Awaiter1, TLeft, Awaiter2, TRight> sm;
             [DebuggerNonUserCode]
-            internal RunMergeMachine(ir<Awaiter1, TLeft, Awaiter2, TRight> sm)
+            internal RunMergeMachine(MergeFuncWithAwaiterCallbackMachine<Awaiter1, TLeft, Awaiter2, TRight> sm)
             {
                 this.sm = sm;
             }
@@ -565,6 +565,99 @@ namespace IcedTasks
             public Awaiter2 awaiter;
 
             public Awaiter1 awaiter0;
+
+            public void MoveNext()
+            {
+                int resumptionPoint = ResumptionPoint;
+                Exception runtimeWrappedException = null;
+
+                try
+                {
+                    bool rightCompleted;
+                    // As in MergeAwaiterWithFuncMachine, point 1 resumes after the left awaiter,
+                    // point 2 after the right one, and any other value is a fresh start.
+                    if (resumptionPoint != 2)
+                    {
+                        bool leftCompleted;
+                        if (resumptionPoint == 1)
+                        {
+                            leftCompleted = true;
+                        }
+                        else
+                        {
+                            // A cancelled token never starts the left operation.
+                            Data.CancellationToken.ThrowIfCancellationRequested();
+                            awaiter0 = left.Invoke(Data.CancellationToken);
+                            leftCompleted = get_IsCompleted.Invoke(awaiter0);
+                            if (!leftCompleted)
+                            {
+                                ResumptionPoint = 1;
+                            }
+                        }
+
+                        if (!leftCompleted)
+                        {
+                            ICriticalNotifyCompletion leftNotifier = awaiter0;
+                            Data.MethodBuilder.AwaitUnsafeOnCompleted(ref leftNotifier, ref this);
+                            return;
+                        }
+
+                        // The left result is kept in a field, so that it outlives a suspension on
+                        // the right awaiter.
+                        leftR = getResult.Invoke(awaiter0);
+                        Data.CancellationToken.ThrowIfCancellationRequested();
+                        awaiter = right;
+                        rightCompleted = get_IsCompleted0.Invoke(awaiter);
+                        if (!rightCompleted)
+                        {
+                            ResumptionPoint = 2;
+                        }
+                    }
+                    else
+                    {
+                        rightCompleted = true;
+                    }
+
+                    if (!rightCompleted)
+                    {
+                        ICriticalNotifyCompletion rightNotifier = awaiter;
+                        Data.MethodBuilder.AwaitUnsafeOnCompleted(ref rightNotifier, ref this);
+                        return;
+                    }
+
+                    Data.Result = new ValueTuple<TLeft, TRight>(leftR, getResult0.Invoke(awaiter));
+                    awaiter = default(Awaiter2);
+                    awaiter0 = default(Awaiter1);
+                    leftR = default(TLeft);
+                    Data.MethodBuilder.SetResult(Data.Result);
+                }
+                catch (Exception ex)
+                {
+                    object obj = ex is RuntimeWrappedException wrapped ? wrapped.WrappedException : ex;
+                    runtimeWrappedException = (Exception)obj;
+                }
+
+                if (runtimeWrappedException != null)
+                {
+                    Data.MethodBuilder.SetException(runtimeWrappedException);
+                }
+            }
+
+            public void SetStateMachine(IAsyncStateMachine state)
+            {
+                Data.MethodBuilder.SetStateMachine(state);
+            }
+
+            int IResumableStateMachine<CancellableTaskBase.CancellableTaskBaseStateMachineData<ValueTuple<TLeft, TRight>, AsyncValueTaskMethodBuilder<ValueTuple<TLeft, TRight>>>>.ResumptionPoint
+            {
+                get { return ResumptionPoint; }
+            }
+
+            CancellableTaskBase.CancellableTaskBaseStateMachineData<ValueTuple<TLeft, TRight>, AsyncValueTaskMethodBuilder<ValueTuple<TLeft, TRight>>> IResumableStateMachine<CancellableTaskBase.CancellableTaskBaseStateMachineData<ValueTuple<TLeft, TRight>, AsyncValueTaskMethodBuilder<ValueTuple<TLeft, TRight>>>>.Data
+            {
+                get { return Data; }
+                set { Data = value; }
+            }
         }
     }
 }

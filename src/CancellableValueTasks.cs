@@ -13,6 +13,10 @@ namespace IcedTasks
             internal sealed partial class ReturnFromAwaiterFactory<TResult1, Awaiter> : FSharpFunc<CancellationToken, Awaiter>
                 where Awaiter : ICriticalNotifyCompletion
             {
+                public FSharpFunc<Awaiter, TResult1> getResult;
+                public FSharpFunc<Awaiter, bool> get_IsCompleted;
+                public FSharpFunc<CancellationToken, Awaiter> getAwaiter;
+
                 internal ReturnFromAwaiterFactory(
                     FSharpFunc<Awaiter, TResult1> getResult,
                     FSharpFunc<Awaiter, bool> get_IsCompleted,
