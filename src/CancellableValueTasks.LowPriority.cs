@@ -155,10 +155,10 @@ namespace IcedTasks
                         return resumption.Invoke(ref sm);
                     }
 
-                    // The awaiter is stored as ICriticalNotifyCompletion so the driver can
-                    // register the resume callback on it. The cast boxes a struct awaiter, and the
-                    // ref cell still holds its own copy for getResult.
-                    sm.ResumptionDynamicInfo.ResumptionData = (ICriticalNotifyCompletion)awaiterRef.contents;
+                    // The awaiter is stored so the driver can register the resume callback on
+                    // it. Storing boxes a struct awaiter, and the ref cell still holds its own copy
+                    // for getResult.
+                    sm.ResumptionDynamicInfo.ResumptionData = awaiterRef.contents;
                     sm.ResumptionDynamicInfo.ResumptionFunc = resumption;
                     // A false return tells the driver to suspend. The driver must invoke
                     // ResumptionFunc after the awaiter signals completion.
@@ -408,7 +408,7 @@ namespace IcedTasks
                     // The order of these assignments relative to the false return matters. Both
                     // fields must be set before the driver sees false, or it would have nothing to
                     // resume.
-                    sm.ResumptionDynamicInfo.ResumptionData = (ICriticalNotifyCompletion)awaiterRef.contents;
+                    sm.ResumptionDynamicInfo.ResumptionData = awaiterRef.contents;
                     sm.ResumptionDynamicInfo.ResumptionFunc = resumption;
                     return false;
                 }
