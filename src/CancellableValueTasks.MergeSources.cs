@@ -174,7 +174,7 @@ namespace IcedTasks
             public void MoveNext()
             {
                 int resumptionPoint = ResumptionPoint;
-                Exception runtimeWrappedException = null;
+                Exception exception = null;
 
                 try
                 {
@@ -273,16 +273,15 @@ namespace IcedTasks
                     // A thrown object that is not an Exception arrives wrapped in
                     // RuntimeWrappedException. It is unwrapped so the task faults with the
                     // original thrown object.
-                    object obj = ex is RuntimeWrappedException wrapped ? wrapped.WrappedException : ex;
-                    runtimeWrappedException = (Exception)obj;
+                    exception = ex is RuntimeWrappedException wrapped ? (Exception)wrapped.WrappedException : ex;
                 }
 
                 // The exception is routed to the builder outside the catch. An
                 // OperationCanceledException from ThrowIfCancellationRequested surfaces through
                 // the returned ValueTask, not out of MoveNext.
-                if (runtimeWrappedException != null)
+                if (exception != null)
                 {
-                    Data.MethodBuilder.SetException(runtimeWrappedException);
+                    Data.MethodBuilder.SetException(exception);
                 }
             }
 
@@ -418,7 +417,7 @@ namespace IcedTasks
             public void MoveNext()
             {
                 int resumptionPoint = ResumptionPoint;
-                Exception runtimeWrappedException = null;
+                Exception exception = null;
 
                 try
                 {
@@ -435,13 +434,12 @@ namespace IcedTasks
                 }
                 catch (Exception ex)
                 {
-                    object obj = ex is RuntimeWrappedException wrapped ? wrapped.WrappedException : ex;
-                    runtimeWrappedException = (Exception)obj;
+                    exception = ex is RuntimeWrappedException wrapped ? (Exception)wrapped.WrappedException : ex;
                 }
 
-                if (runtimeWrappedException != null)
+                if (exception != null)
                 {
-                    Data.MethodBuilder.SetException(runtimeWrappedException);
+                    Data.MethodBuilder.SetException(exception);
                 }
             }
 
@@ -569,7 +567,7 @@ namespace IcedTasks
             public void MoveNext()
             {
                 int resumptionPoint = ResumptionPoint;
-                Exception runtimeWrappedException = null;
+                Exception exception = null;
 
                 try
                 {
@@ -633,13 +631,12 @@ namespace IcedTasks
                 }
                 catch (Exception ex)
                 {
-                    object obj = ex is RuntimeWrappedException wrapped ? wrapped.WrappedException : ex;
-                    runtimeWrappedException = (Exception)obj;
+                    exception = ex is RuntimeWrappedException wrapped ? (Exception)wrapped.WrappedException : ex;
                 }
 
-                if (runtimeWrappedException != null)
+                if (exception != null)
                 {
-                    Data.MethodBuilder.SetException(runtimeWrappedException);
+                    Data.MethodBuilder.SetException(exception);
                 }
             }
 
